@@ -2,6 +2,8 @@ using System;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(VelreLix.TacoBellMod), "Zaldeno-TacoBell", "1.0.0", "Zaldeno")]
+
 namespace VelreLix;
 
 /// <summary>
