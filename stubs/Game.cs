@@ -37,12 +37,12 @@ namespace Il2CppScheduleOne.DevUtilities
 
 namespace Il2CppScheduleOne.Core
 {
-    public enum ELegalStatus { Legal, ControlledSubstance, LowSeverityDrug }
+    public enum ELegalStatus { Legal }
 }
 
 namespace Il2CppScheduleOne.Core.Items.Framework
 {
-    public enum EItemCategory { Product, Packaging, Tools, Consumable, Cash }
+    public enum EItemCategory { Tools, Consumable }
 }
 
 namespace Il2CppScheduleOne.Equipping
@@ -187,7 +187,7 @@ namespace Il2CppScheduleOne
 {
     public class GameInput
     {
-        public enum ButtonCode { PrimaryClick, SecondaryClick }
+        public enum ButtonCode { PrimaryClick }
         internal static ButtonCode? s_down;
         public static bool GetButtonDown(ButtonCode button) => s_down == button;
     }
