@@ -10,7 +10,7 @@ using N = System.Numerics;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
     public enum CursorLockMode { None, Locked }
 
     public static class Cursor { public static CursorLockMode lockState; }
