@@ -189,8 +189,7 @@ namespace UnityEngine
 
     public struct Vector2
     {
-        public float x, y;
-        public Vector2(float x, float y) { this.x = x; this.y = y; }
+        public Vector2(float x, float y) { }
     }
 
     public struct Quaternion
@@ -240,8 +239,7 @@ namespace UnityEngine
 
     public struct Rect
     {
-        public float x, y, width, height;
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Rect(float x, float y, float width, float height) { }
     }
 
     public static class Mathf
@@ -268,11 +266,10 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, object> _props = new();
-        public Shader shader;
         public Color color = new(1f, 1f, 1f);
 
-        public Material(Shader shader) => this.shader = shader;
-        public Material(Material source) { name = source.name; shader = source.shader; color = source.color; _props = new(source._props); }
+        public Material(Shader shader) { }
+        public Material(Material source) { name = source.name; color = source.color; _props = new(source._props); }
 
         public void SetColor(string property, Color value) => _props[property] = value;
         public void SetFloat(string property, float value) => _props[property] = value;
@@ -318,9 +315,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture;
-        public Rect rect;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new();
     }
 
     public class AudioClip : Object
