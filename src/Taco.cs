@@ -91,7 +91,7 @@ namespace VelreLix
         /// behaviour that the clone would inherit.
         /// </summary>
         private static bool IsPlain(StorableItemDefinition s)
-            => ((Il2CppSystem.Object)s).GetIl2CppType().FullName == "ScheduleOne.ItemFramework.StorableItemDefinition";
+            => s.GetIl2CppType().FullName == "ScheduleOne.ItemFramework.StorableItemDefinition";
 
         private static void Build(Registry reg)
         {
