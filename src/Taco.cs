@@ -288,7 +288,7 @@ namespace VelreLix
                 if (!PlayerSingleton<PlayerInventory>.InstanceExists) { return; }
                 PlayerInventory inventory = PlayerSingleton<PlayerInventory>.Instance;
 
-                Il2CppScheduleOne.ItemFramework.ItemInstance held = inventory.EquippedItem;
+                ItemInstance held = inventory.EquippedItem;
                 if (held == null || held.ID != TacoItem.Id) { return; }
                 if (Cursor.lockState != CursorLockMode.Locked) { return; }
                 if (!GameInput.GetButtonDown(GameInput.ButtonCode.PrimaryClick)) { return; }
@@ -315,7 +315,7 @@ namespace VelreLix
 
         private static bool StillHolding(PlayerInventory inventory)
         {
-            Il2CppScheduleOne.ItemFramework.ItemInstance held = inventory.EquippedItem;
+            ItemInstance held = inventory.EquippedItem;
             return held != null && held.ID == TacoItem.Id;
         }
 
