@@ -330,7 +330,6 @@ namespace VelreLix
 
             // A null stage means the last bite hides the renderer instead of swapping meshes.
             string[] stages = { "taco_bite1", "taco_bite2", null };
-            bool finished = false;
             bool aborted = false;
 
             for (int bite = 0; bite < 3; bite++)
@@ -368,9 +367,7 @@ namespace VelreLix
                 for (float wait = 0f; wait < 0.3f; wait += Time.deltaTime) { yield return null; }
             }
 
-            finished = !aborted;
-
-            if (finished)
+            if (!aborted)
             {
                 try
                 {
