@@ -171,12 +171,12 @@ namespace VelreLix
             Transform root = clone.transform;
             Matrix4x4 inverseRoot = root.worldToLocalMatrix;
             bool any = false;
-            Bounds rend = new Bounds();
+            Bounds rendered = new Bounds();
 
             foreach (MeshFilter filter in clone.GetComponentsInChildren<MeshFilter>(true))
             {
-                Renderer rend2 = filter.GetComponent<Renderer>();
-                if (filter.sharedMesh == null || rend2 == null) { continue; }
+                Renderer renderer = filter.GetComponent<Renderer>();
+                if (filter.sharedMesh == null || renderer == null) { continue; }
 
                 // Maps mesh-local points into the clone root's space, so nested transforms and
                 // child scales count toward the size the game actually renders.
@@ -192,15 +192,15 @@ namespace VelreLix
 
                     if (!any)
                     {
-                        rend = new Bounds(local, Vector3.zero);
+                        rendered = new Bounds(local, Vector3.zero);
                         any = true;
                     }
-                    else { rend.Encapsulate(local); }
+                    else { rendered.Encapsulate(local); }
                 }
 
                 // Disabled only after its corners are counted; the disabled source mesh still
                 // supplies the pose size.
-                rend2.enabled = false;
+                renderer.enabled = false;
             }
 
             foreach (SkinnedMeshRenderer skinned in clone.GetComponentsInChildren<SkinnedMeshRenderer>(true)) { skinned.enabled = false; }
@@ -208,11 +208,11 @@ namespace VelreLix
             // Spawned after the source renderers are disabled, so the taco's own renderer is not
             // measured or hidden by the loops above.
             GameObject taco = ModelLoader.Spawn("taco", root, worldPositionStays: true);
-            Bounds m = ModelLoader.Get("taco").Mesh.bounds;
-            float longest = Mathf.Max(m.size.x, Mathf.Max(m.size.y, m.size.z));
+            Bounds tacoBounds = ModelLoader.Get("taco").Mesh.bounds;
+            float longest = Mathf.Max(tacoBounds.size.x, Mathf.Max(tacoBounds.size.y, tacoBounds.size.z));
             // An explicit realSize wins; otherwise the largest axis of the measured bounds is
             // used, and 0.17 only applies when no mesh was found at all.
-            float targetSize = realSize > 0f ? realSize : (any ? Mathf.Max(rend.size.x, Mathf.Max(rend.size.y, rend.size.z)) : 0.17f);
+            float targetSize = realSize > 0f ? realSize : (any ? Mathf.Max(rendered.size.x, Mathf.Max(rendered.size.y, rendered.size.z)) : 0.17f);
             // Uniform scale that makes the taco's longest side match the target. For example, a
             // 2-unit mesh with a 0.12 target gives a scale of 0.06. A degenerate mesh keeps a
             // scale of 1 to avoid dividing by zero.
@@ -222,10 +222,10 @@ namespace VelreLix
 
             // Bottom of the taco rests on the bottom of the render bounds, centred on the X/Z footprint, so non-uniform source meshes don't make it
             // sink or float when uniformly scaled.
-            Vector3 anchor = any ? new Vector3(rend.center.x, rend.min.y, rend.center.z) : Vector3.zero;
+            Vector3 anchor = any ? new Vector3(rendered.center.x, rendered.min.y, rendered.center.z) : Vector3.zero;
             // The mesh's own bottom-centre is scaled first and then subtracted, so that point
             // lands exactly on the anchor whatever the mesh's pivot.
-            taco.transform.localPosition = anchor - new Vector3(m.center.x, m.min.y, m.center.z) * scale;
+            taco.transform.localPosition = anchor - new Vector3(tacoBounds.center.x, tacoBounds.min.y, tacoBounds.center.z) * scale;
             taco.layer = clone.layer;
 
             return clone;
@@ -300,10 +300,10 @@ namespace VelreLix
 
         private static MeshFilter HeldTaco(PlayerInventory inventory)
         {
-            Equippable g = inventory.Equippable;
-            if (g == null) { return null; }
+            Equippable equippable = inventory.Equippable;
+            if (equippable == null) { return null; }
 
-            foreach (MeshFilter filter in g.GetComponentsInChildren<MeshFilter>(true))
+            foreach (MeshFilter filter in equippable.GetComponentsInChildren<MeshFilter>(true))
             {
                 // The taco is matched by mesh name or object name because Eat swaps sharedMesh to
                 // the bite stages, and either name can identify it.
